@@ -988,7 +988,7 @@ internal unsafe partial class Module1
 
     internal static void cle(CImportResultat* self, int nItem, sbyte* lpszItem, int nImage)
     {
-        clx(&self->m_Kommenteringslista, 3u, 0, lpszItem, 0u, 0u, nImage, 0);
+        clx(&self->m_Kommenteringslista, 3u, nItem, lpszItem, 0u, 0u, nImage, 0);
     }
 
     internal static int clh(zs* self)
@@ -1018,12 +1018,12 @@ internal unsafe partial class Module1
         }
         else
         {
-            // Loading resizes the array to the stored count before dsf reads into m_pData.
+            // Loading resizes the array to the stored count before cjn reads into m_pData.
             // Swapping these steps would read into the old buffer with the old size.
             uint count = drh(ar);
             clu(self, (int)count, -1);
         }
-        dsf(ar, self->m_pData, self->m_nSize);
+        cjn(ar, self->m_pData, self->m_nSize);
     }
 
     /// <summary>

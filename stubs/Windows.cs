@@ -3,7 +3,6 @@
 // control, items and columns. Creating a dialog from its template and sending it a message are the
 // host program's part.
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 
 internal unsafe struct CWnd { internal HWND__* m_hWnd; }
 
@@ -133,19 +132,12 @@ internal static unsafe partial class Module1
     internal static void dsm(CWnd* self, sbyte* lpszString) => WindowOf(self->m_hWnd).text = new string(lpszString);
 
     /// <summary>
-    /// GetDlgItem: the CWnd bound to the child, a new one if none is, or null if there is no such
-    /// child.
+    /// GetDlgItem: the CWnd bound to the child, or null if there is no such child.
     /// </summary>
     internal static CWnd* dsl(CWnd* self, int nID)
     {
         var child = ChildOf(self->m_hWnd, nID);
-        if (child == null) return null;
-        if (child.wnd == null)
-        {
-            child.wnd = (CWnd*)NativeMemory.AllocZeroed((nuint)sizeof(CWnd));
-            child.wnd->m_hWnd = (HWND__*)(windows.IndexOf(child) + 1);
-        }
-        return child.wnd;
+        return child == null ? null : child.wnd;
     }
 
     /// <summary>

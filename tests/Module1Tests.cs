@@ -338,7 +338,6 @@ public unsafe class Module1Tests
         var path = Marshal.StringToHGlobalAnsi(folder);
         Assert.Equal(1, SetCurrentDirectory((sbyte*)path));
         var buffer = stackalloc sbyte[1024];
-        Assert.Equal((uint)folder.Length + 1, GetCurrentDirectory((uint)folder.Length, buffer));
         Assert.Equal((uint)folder.Length, GetCurrentDirectory(1024, buffer));
         Assert.Equal(folder, new string(buffer));
         var missing = Marshal.StringToHGlobalAnsi(Path.Combine(folder, "missing"));

@@ -178,7 +178,11 @@ internal unsafe partial class Module1
         return self;
     }
 
-    internal static void cee(CImage.CInitGDIPlus* self) => cef(self);
+    internal static void cee(CImage.CInitGDIPlus* self)
+    {
+        cef(self);
+        DeleteCriticalSection(&self->m_sect);
+    }
 
     internal static void cef(CImage.CInitGDIPlus* self)
     {

@@ -49,6 +49,9 @@ internal static unsafe partial class Module1
     internal static void LeaveCriticalSection(CRITICAL_SECTION* section) =>
         Monitor.Exit(GCHandle.FromIntPtr(section->lockObject).Target);
 
+    internal static void DeleteCriticalSection(CRITICAL_SECTION* section) =>
+        GCHandle.FromIntPtr(section->lockObject).Free();
+
     internal static uint GetLastError() => lastError;
 
     internal static int DeleteDC(HDC__* hdc)

@@ -131,9 +131,9 @@ public unsafe class Module1Tests
         Assert.Equal(0u, gdiplus->m_dwLastError);
         gdiplus->m_dwToken = StartGdiplus();
         Assert.NotEqual(0u, gdiplus->m_dwToken);
-        cee(gdiplus);
-        Assert.Equal(0u, gdiplus->m_dwToken);
         cef(gdiplus);
+        Assert.Equal(0u, gdiplus->m_dwToken);
+        cee(gdiplus);
         var cache = cdy();
         Assert.True(cache->m_apDC[0] == null && cache->m_apDC[3] == null);
         cache->m_apDC[2] = (HDC__*)NativeMemory.Alloc(16);

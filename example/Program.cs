@@ -15,16 +15,16 @@ internal static unsafe class Example
     static void Main()
     {
         var import = (CDraravoImportfel*)NativeMemory.AllocZeroed((nuint)sizeof(CDraravoImportfel));
-        foreach (var progress in new[] { 10, 10, 60 }) ckj(import, progress);
+        foreach (var progress in new[] { 10, 10, 60 }) SetProgress(import, progress);
         var dialog = &import->cImportResultat;
-        var message = new cd { m_pszData = Text("Import finished with 2 comments") };
-        ckh(dialog, &message);
+        var message = new CString { m_pszData = Text("Import finished with 2 comments") };
+        SetMeddelande(dialog, &message);
         CreateDialogWindow((CDialog*)dialog, IDD_IMPORTRESULTAT, 100, 50,
-            (delegate*<CWnd*, CDataExchange*, void>)(delegate*<CImportResultat*, CDataExchange*, void>)&ckw,
-            (delegate*<CWnd*, AFX_MSGMAP*>)(delegate*<CImportResultat*, AFX_MSGMAP*>)&ckx);
-        ckz(dialog);
-        cle(dialog, 1, Text("Account 1930 has no opening balance"), 1);
-        cle(dialog, 2, Text("Voucher 17 was skipped"), 2);
+            (delegate*<CWnd*, CDataExchange*, void>)(delegate*<CImportResultat*, CDataExchange*, void>)&DoDataExchange,
+            (delegate*<CWnd*, AFX_MSGMAP*>)(delegate*<CImportResultat*, AFX_MSGMAP*>)&GetMessageMap);
+        OnInitDialog(dialog);
+        InsertItem(dialog, 1, Text("Account 1930 has no opening balance"), 1);
+        InsertItem(dialog, 2, Text("Voucher 17 was skipped"), 2);
         SendMessage(dialog->m_hWnd, 5, 0, 400 | 260 << 16);
 
         var list = WindowOf(dialog->m_Kommenteringslista.m_hWnd);
@@ -35,17 +35,17 @@ internal static unsafe class Example
         var r = dialog->m_rectList;
         Console.WriteLine($"list rectangle: {r.left}, {r.top}, {r.right}, {r.bottom}");
         PrintProgress();
-        ckk(import, true);
+        Finish(import, true);
         PrintProgress();
-        ckq(import);
+        Destruct(import);
 
         var upload = new CUploadDialogsekvens();
-        cjz(&upload, 40, 1, 3);
-        var activity = new cd { m_pszData = Text("Sending file 2 of 3") };
-        ckb(&upload, &activity);
+        SetProgress(&upload, 40, 1, 3);
+        var activity = new CString { m_pszData = Text("Sending file 2 of 3") };
+        SetActivity(&upload, &activity);
         PrintProgress();
-        Console.WriteLine($"cancel pressed: {cka(&upload)}");
+        Console.WriteLine($"cancel pressed: {IsCancelPressed(&upload)}");
         progressButtonPressed = true;
-        Console.WriteLine($"cancel pressed: {cka(&upload)}");
+        Console.WriteLine($"cancel pressed: {IsCancelPressed(&upload)}");
     }
 }

@@ -7,7 +7,7 @@ using System.Runtime.InteropServices;
 internal unsafe struct CImportResultat
 {
     internal HWND__* m_hWnd;
-    internal cd m_meddelande;
+    internal CString m_meddelande;
     internal CListCtrl m_Kommenteringslista;
     internal CButton m_Uppratta;
     internal CButton m_MappenTyp;
@@ -34,13 +34,13 @@ internal static unsafe partial class Module1
 
     static AFX_MSGMAP* importResultatMessageMap;
 
-    internal static AFX_MSGMAP* cky()
+    internal static AFX_MSGMAP* GetThisMessageMap()
     {
         if (importResultatMessageMap == null)
         {
             var entries = (AFX_MSGMAP_ENTRY*)NativeMemory.AllocZeroed(2, (nuint)sizeof(AFX_MSGMAP_ENTRY));
             entries[0].nMessage = 5;
-            entries[0].pfn = (delegate*<CImportResultat*, uint, int, int, void>)&cla;
+            entries[0].pfn = (delegate*<CImportResultat*, uint, int, int, void>)&OnSize;
             var map = (AFX_MSGMAP*)NativeMemory.AllocZeroed((nuint)sizeof(AFX_MSGMAP));
             map->lpEntries = entries;
             importResultatMessageMap = map;
@@ -48,11 +48,11 @@ internal static unsafe partial class Module1
         return importResultatMessageMap;
     }
 
-    internal static void ckv(CImportResultat* self) => dpv(&self->m_meddelande);
+    internal static void Destruct(CImportResultat* self) => Destruct(&self->m_meddelande);
 
-    internal static void clb(CImportResultat* self) =>
+    internal static void AddListColumn(CImportResultat* self) =>
         InsertColumn(&self->m_Kommenteringslista, 0, self->m_rectList.right - self->m_rectList.left);
 
-    internal static void clc(CImportResultat* self) =>
-        cle(self, 0, dqn((dq*)&self->m_meddelande), self->m_nIntialIconIndex);
+    internal static void AddInitialComment(CImportResultat* self) =>
+        InsertItem(self, 0, GetString((CSimpleString*)&self->m_meddelande), self->m_nIntialIconIndex);
 }

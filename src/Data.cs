@@ -13,13 +13,13 @@ internal struct SYSTEMDATA
     internal short LastYear;
 }
 
-internal struct IMPPAR { internal cd ArkivSokvag; }
+internal struct IMPPAR { internal CString ArkivSokvag; }
 
-internal struct FTP_PARAMS { internal cd errorMsg; }
+internal struct FTP_PARAMS { internal CString errorMsg; }
 
 internal struct UPLOAD_THREAD_PARAM { internal FTP_PARAMS thisFTPparams; }
 
-internal struct CUploadDialogsekvens { internal cd meddelande; }
+internal struct CUploadDialogsekvens { internal CString meddelande; }
 
 internal struct CDraravoImportfel
 {

@@ -7,7 +7,7 @@ internal unsafe partial class Module1
     /// Moves the key rather than copying it. The source is cleared so that only self holds the
     /// handle and it is closed once.
     /// </summary>
-    internal static CRegKey* ccs(CRegKey* self, CRegKey* key)
+    internal static CRegKey* Construct(CRegKey* self, CRegKey* key)
     {
         self->m_hKey = null;
         HKEY__* h;
@@ -28,7 +28,7 @@ internal unsafe partial class Module1
     /// Detaches the handle. The caller takes ownership, and self forgets it along with its WOW64
     /// flags and transaction manager.
     /// </summary>
-    internal static HKEY__* cct(CRegKey* self)
+    internal static HKEY__* Detach(CRegKey* self)
     {
         HKEY__* hKey;
         hKey = self->m_hKey;
@@ -42,14 +42,14 @@ internal unsafe partial class Module1
     /// Attaches without closing anything. Any handle self already holds is overwritten, so call
     /// this only on an empty key.
     /// </summary>
-    internal static void ccu(CRegKey* self, HKEY__* hKey)
+    internal static void Attach(CRegKey* self, HKEY__* hKey)
     {
         self->m_hKey = hKey;
         self->m_samWOW64 = 0;
         self->m_pTM = null;
     }
 
-    internal static int ccw(_ATL_WIN_MODULE70* pWinModule)
+    internal static int AtlWinModuleInit(_ATL_WIN_MODULE70* pWinModule)
     {
         int result;
         int hr;
@@ -68,71 +68,71 @@ internal unsafe partial class Module1
             else
             {
                 pWinModule->m_pCreateWndList = null;
-                hr = bzs(&pWinModule->m_csWindowCreate);
+                hr = Init(&pWinModule->m_csWindowCreate);
             }
             result = hr;
         }
         return result;
     }
 
-    internal static IAtlStringMgr* cde(CAtlStringMgr* self) => (IAtlStringMgr*)self;
+    internal static IAtlStringMgr* Clone(CAtlStringMgr* self) => (IAtlStringMgr*)self;
 
-    internal static ATL.ATLImplementationDetails.CAtlStringMgrStaticInitializer* cdi(ATL.ATLImplementationDetails.CAtlStringMgrStaticInitializer* self)
+    internal static ATL.ATLImplementationDetails.CAtlStringMgrStaticInitializer* Construct(ATL.ATLImplementationDetails.CAtlStringMgrStaticInitializer* self)
     {
-        ccz();
+        GetInstance();
         return self;
     }
 
     internal static void* cdj(ATL.ATLImplementationDetails.CAtlStringMgrStaticInitializer* self) => (void*)self;
 
-    internal static void cdk() => ccz();
+    internal static void cdk() => GetInstance();
 
     /// <summary>
     /// Element storage starts 8 bytes past the start of the CPlex block.
     /// </summary>
-    internal static void* cdm(CPlex* self) => (void*)((byte*)self + 8);
+    internal static void* Data(CPlex* self) => (void*)((byte*)self + 8);
 
-    internal static SizeF* cdp(SizeF* self, SizeF* size)
+    internal static SizeF* Construct(SizeF* self, SizeF* size)
     {
         self->Width = size->Width;
         self->Height = size->Height;
         return self;
     }
 
-    internal static Size* cdq(Size* self, Size* size)
+    internal static Size* Construct(Size* self, Size* size)
     {
         self->Width = size->Width;
         self->Height = size->Height;
         return self;
     }
 
-    internal static PointF* cdr(PointF* self, PointF* point)
+    internal static PointF* Construct(PointF* self, PointF* point)
     {
         self->X = point->X;
         self->Y = point->Y;
         return self;
     }
 
-    internal static Point* cds(Point* self, Point* point)
+    internal static Point* Construct(Point* self, Point* point)
     {
         self->X = point->X;
         self->Y = point->Y;
         return self;
     }
 
-    internal static StringFormat* cdt(StringFormat* self, StringFormat* source)
+    internal static StringFormat* Construct(StringFormat* self, StringFormat* source)
     {
         self->nativeFormat = null;
         self->lastError = GdipCloneStringFormat(source->nativeFormat, &self->nativeFormat);
         return self;
     }
 
-    internal static void cdv(GraphicsPath* self, GpPath* nativePathArg) => self->nativePath = nativePathArg;
+    internal static void SetNativePath(GraphicsPath* self, GpPath* nativePathArg) => self->nativePath = nativePathArg;
 
     /// <summary>
     /// Only failures are recorded. A later Ok leaves lastResult holding the most recent error.
     /// </summary>
-    internal static Status cdw(GraphicsPath* self, Status status)
+    internal static Status SetStatus(GraphicsPath* self, Status status)
     {
         Status result;
         if (status != Status.Ok)
@@ -147,20 +147,20 @@ internal unsafe partial class Module1
         return result;
     }
 
-    internal static ATL.ATLImplementationDetails.CImageStaticInitializer* ceb(ATL.ATLImplementationDetails.CImageStaticInitializer* self)
+    internal static ATL.ATLImplementationDetails.CImageStaticInitializer* Construct(ATL.ATLImplementationDetails.CImageStaticInitializer* self)
     {
-        cdx();
-        cdy();
+        GetInitGDIPlusInstance();
+        GetCDCCacheInstance();
         return self;
     }
 
     internal static void cec()
     {
-        cdx();
-        cdy();
+        GetInitGDIPlusInstance();
+        GetCDCCacheInstance();
     }
 
-    internal static CImage.CInitGDIPlus* ced(CImage.CInitGDIPlus* self)
+    internal static CImage.CInitGDIPlus* Construct(CImage.CInitGDIPlus* self)
     {
         self->m_dwToken = 0;
         self->m_nCImageObjects = 0;
@@ -168,7 +168,7 @@ internal unsafe partial class Module1
         // A zero return on m_sect is treated as failure. GetLastError is turned into an HRESULT
         // and kept in m_dwLastError. The object is still returned, so callers must check that
         // field.
-        if (drb(&self->m_sect, 0u, 0u) == 0)
+        if (InitializeCriticalSectionEx(&self->m_sect, 0u, 0u) == 0)
         {
             var error = GetLastError();
             int hr;
@@ -178,13 +178,13 @@ internal unsafe partial class Module1
         return self;
     }
 
-    internal static void cee(CImage.CInitGDIPlus* self)
+    internal static void Destruct(CImage.CInitGDIPlus* self)
     {
-        cef(self);
+        ReleaseGDIPlus(self);
         DeleteCriticalSection(&self->m_sect);
     }
 
-    internal static void cef(CImage.CInitGDIPlus* self)
+    internal static void ReleaseGDIPlus(CImage.CInitGDIPlus* self)
     {
         // The token is read and cleared under the lock, so GDI+ is shut down at most once. A token
         // of zero means there is nothing to shut down.
@@ -194,14 +194,14 @@ internal unsafe partial class Module1
         LeaveCriticalSection(&self->m_sect);
     }
 
-    internal static CImage.CDCCache* ceg(CImage.CDCCache* self)
+    internal static CImage.CDCCache* Construct(CImage.CDCCache* self)
     {
         // All four slots start null so that cleanup can tell which slots hold a DC.
         for (var i = 0; i < 4; ++i) self->m_apDC[i] = null;
         return self;
     }
 
-    internal static void ceh(CImage.CDCCache* self)
+    internal static void Destruct(CImage.CDCCache* self)
     {
         for (var i = 0; i < 4; ++i)
         {
@@ -210,12 +210,12 @@ internal unsafe partial class Module1
         }
     }
 
-    internal static void cen(int hr)
+    internal static void CheckError(int hr)
     {
         if (hr < 0) _com_issue_error(hr);
     }
 
-    internal static _variant_t* cer(_variant_t* self, _variant_t* varSrc)
+    internal static _variant_t* Construct(_variant_t* self, _variant_t* varSrc)
     {
         // VariantCopy clears its destination first, so self must be initialized before the copy. A
         // failed copy throws through _com_issue_error instead of returning.
@@ -226,12 +226,12 @@ internal unsafe partial class Module1
         return result;
     }
 
-    internal static void cev(std.exception_ptr* self)
+    internal static void Destruct(std.exception_ptr* self)
     {
         __ExceptionPtrDestroy(self);
     }
 
-    internal static std.exception_ptr* cew(std.exception_ptr* self, std.exception_ptr* _Rhs)
+    internal static std.exception_ptr* Construct(std.exception_ptr* self, std.exception_ptr* _Rhs)
     {
         __ExceptionPtrCopy(self, _Rhs);
         return self;
@@ -241,7 +241,7 @@ internal unsafe partial class Module1
     /// Only the proxy is copied. _Mynextiter stays null, so the copy is not linked after _Right in
     /// any chain.
     /// </summary>
-    internal static std._Iterator_base12* cex(std._Iterator_base12* self, std._Iterator_base12* _Right)
+    internal static std._Iterator_base12* Construct(std._Iterator_base12* self, std._Iterator_base12* _Right)
     {
         self->_Myproxy = null;
         self->_Mynextiter = null;
@@ -249,7 +249,7 @@ internal unsafe partial class Module1
         return self;
     }
 
-    internal static std._Iterator_base12* cey(std._Iterator_base12* self, std._Iterator_base12* _Right)
+    internal static std._Iterator_base12* Assign(std._Iterator_base12* self, std._Iterator_base12* _Right)
     {
         self->_Myproxy = _Right->_Myproxy;
         std._Iterator_base12* result;
@@ -257,9 +257,9 @@ internal unsafe partial class Module1
         return result;
     }
 
-    internal static std.jv* cfg(std.jv* self, std.jv* other) => self;
+    internal static std.jv* Assign(std.jv* self, std.jv* other) => self;
 
-    internal static IBlockLogger* cfi(IBlockLogger* self, IBlockLogger* other)
+    internal static IBlockLogger* Assign(IBlockLogger* self, IBlockLogger* other)
     {
         IBlockLogger* result;
         result = self;
@@ -548,15 +548,15 @@ internal unsafe partial class Module1
         return value;
     }
 
-    internal static CTabellRutiner* chl(CTabellRutiner* self, CTabellRutiner* other) => self;
+    internal static CTabellRutiner* Assign(CTabellRutiner* self, CTabellRutiner* other) => self;
 
     /// <summary>
     /// Each element takes 2 bytes, so index 5 lies at byte offset 10. An index outside 0 to m_nSize
-    /// - 1 raises through bzo before any address is formed.
+    /// - 1 raises through _AtlRaiseException before any address is formed.
     /// </summary>
-    internal static ushort* chp(lc* self, int nIndex)
+    internal static ushort* ElementAt(CWordArray* self, int nIndex)
     {
-        if ((nIndex < 0) || (nIndex >= self->m_nSize)) bzo(0xC000008Cu, 1u);
+        if ((nIndex < 0) || (nIndex >= self->m_nSize)) _AtlRaiseException(0xC000008Cu, 1u);
         ushort* result;
         result = (ushort*)((byte*)self->m_pData + (2 * nIndex));
         return result;
@@ -566,7 +566,7 @@ internal unsafe partial class Module1
     /// Frees the buffer and zeroes both counts. A second call finds m_pData null and only zeroes
     /// the counts again.
     /// </summary>
-    internal static void chq(lc* self)
+    internal static void RemoveAll(CWordArray* self)
     {
         if (self->m_pData != null)
         {
@@ -577,14 +577,14 @@ internal unsafe partial class Module1
         self->m_nMaxSize = 0;
     }
 
-    internal static int chr(lc* self)
+    internal static int GetSize(CWordArray* self)
     {
         int size;
         size = self->m_nSize;
         return size;
     }
 
-    internal static lc* chs(lc* self)
+    internal static CWordArray* Construct(CWordArray* self)
     {
         self->m_pData = null;
         self->m_nSize = 0;
@@ -597,7 +597,7 @@ internal unsafe partial class Module1
     /// headroom left, so tLeft = 0xFFFFFFF0 with tRight = 0x20 fails (0xF &lt; 0x20). *ptResult is
     /// written only on success.
     /// </summary>
-    internal static int cia(uint* ptResult, uint tLeft, uint tRight)
+    internal static int AtlAdd(uint* ptResult, uint tLeft, uint tRight)
     {
         int error = 534;
         int result;
@@ -617,51 +617,51 @@ internal unsafe partial class Module1
         return result;
     }
 
-    internal static lt* cib(lt* self, sbyte* pszCategoryName) => self;
+    internal static lt* Construct(lt* self, sbyte* pszCategoryName) => self;
 
-    internal static lv* cic(lv* self, sbyte* pszCategoryName) => self;
+    internal static lv* Construct(lv* self, sbyte* pszCategoryName) => self;
 
-    internal static lx* cid(lx* self, sbyte* pszCategoryName) => self;
+    internal static lx* Construct(lx* self, sbyte* pszCategoryName) => self;
 
-    internal static lz* cie(lz* self, sbyte* pszCategoryName) => self;
+    internal static lz* Construct(lz* self, sbyte* pszCategoryName) => self;
 
-    internal static mb* cif(mb* self, sbyte* pszCategoryName) => self;
+    internal static mb* Construct(mb* self, sbyte* pszCategoryName) => self;
 
-    internal static md* cig(md* self, sbyte* pszCategoryName) => self;
+    internal static md* Construct(md* self, sbyte* pszCategoryName) => self;
 
-    internal static mf* cih(mf* self, sbyte* pszCategoryName) => self;
+    internal static mf* Construct(mf* self, sbyte* pszCategoryName) => self;
 
-    internal static mh* cii(mh* self, sbyte* pszCategoryName) => self;
+    internal static mh* Construct(mh* self, sbyte* pszCategoryName) => self;
 
-    internal static mj* cij(mj* self, sbyte* pszCategoryName) => self;
+    internal static mj* Construct(mj* self, sbyte* pszCategoryName) => self;
 
-    internal static ml* cik(ml* self, sbyte* pszCategoryName) => self;
+    internal static ml* Construct(ml* self, sbyte* pszCategoryName) => self;
 
-    internal static mn* cil(mn* self, sbyte* pszCategoryName) => self;
+    internal static mn* Construct(mn* self, sbyte* pszCategoryName) => self;
 
-    internal static mp* cim(mp* self, sbyte* pszCategoryName) => self;
+    internal static mp* Construct(mp* self, sbyte* pszCategoryName) => self;
 
-    internal static mr* cin(mr* self, sbyte* pszCategoryName) => self;
+    internal static mr* Construct(mr* self, sbyte* pszCategoryName) => self;
 
-    internal static mt* cio(mt* self, sbyte* pszCategoryName) => self;
+    internal static mt* Construct(mt* self, sbyte* pszCategoryName) => self;
 
-    internal static mv* cip(mv* self, sbyte* pszCategoryName) => self;
+    internal static mv* Construct(mv* self, sbyte* pszCategoryName) => self;
 
-    internal static mx* ciq(mx* self, sbyte* pszCategoryName) => self;
+    internal static mx* Construct(mx* self, sbyte* pszCategoryName) => self;
 
-    internal static mz* cir(mz* self, sbyte* pszCategoryName) => self;
+    internal static mz* Construct(mz* self, sbyte* pszCategoryName) => self;
 
-    internal static nb* cis(nb* self, sbyte* pszCategoryName) => self;
+    internal static nb* Construct(nb* self, sbyte* pszCategoryName) => self;
 
-    internal static nd* cit(nd* self, sbyte* pszCategoryName) => self;
+    internal static nd* Construct(nd* self, sbyte* pszCategoryName) => self;
 
-    internal static nf* ciu(nf* self, sbyte* pszCategoryName) => self;
+    internal static nf* Construct(nf* self, sbyte* pszCategoryName) => self;
 
-    internal static nh* civ(nh* self, sbyte* pszCategoryName) => self;
+    internal static nh* Construct(nh* self, sbyte* pszCategoryName) => self;
 
-    internal static nj* ciw(nj* self, sbyte* pszCategoryName) => self;
+    internal static nj* Construct(nj* self, sbyte* pszCategoryName) => self;
 
-    internal static nl* cix(nl* self, sbyte* pszCategoryName) => self;
+    internal static nl* Construct(nl* self, sbyte* pszCategoryName) => self;
 
     internal static int ciy(uint* ptResult, uint tLeft, uint tRight)
     {
@@ -685,7 +685,7 @@ internal unsafe partial class Module1
     /// Signed form of the same check. The headroom test guards the upper bound for non-negative
     /// tLeft. On failure *ptResult is left untouched.
     /// </summary>
-    internal static int ciz(int* ptResult, int tLeft, int tRight)
+    internal static int AtlAdd(int* ptResult, int tLeft, int tRight)
     {
         int error = 534;
         int result;
@@ -703,43 +703,43 @@ internal unsafe partial class Module1
         return result;
     }
 
-    internal static void cja(lc* self) => chq(self);
+    internal static void Destruct(CWordArray* self) => RemoveAll(self);
 
     /// <summary>
     /// Rounds n up to a multiple of nAlign, which must be a power of two for the mask to work. For
     /// example, n = 13 and nAlign = 8 give (13 + 7) &amp; ~7 = 16. An n that is already aligned is
     /// returned unchanged.
     /// </summary>
-    internal static int cjb(int n, uint nAlign) => (n + ((int)nAlign - 1)) & ~((int)nAlign - 1);
+    internal static int AtlAlignUp(int n, uint nAlign) => (n + ((int)nAlign - 1)) & ~((int)nAlign - 1);
 
-    internal static void cje(ot* self, ot* pNewList)
+    internal static void AddTail(CDWordList* self, CDWordList* pNewList)
     {
         if (pNewList == null) AfxThrowInvalidArgException();
-        ot.CNode* node = pNewList->m_pNodeHead;
+        CDWordList.CNode* node = pNewList->m_pNodeHead;
         while (node != null)
         {
-            ot.CNode* current = node;
+            CDWordList.CNode* current = node;
             node = node->pNext;
-            cje(self, &current->data);
+            AddTail(self, &current->data);
         }
     }
 
     /// <summary>
     /// Drops all nodes by releasing their blocks in one go. Element data is not destroyed.
     /// </summary>
-    internal static void cjf(ot* self)
+    internal static void RemoveAll(CDWordList* self)
     {
         self->m_nCount = 0;
         self->m_pNodeFree = null;
         self->m_pNodeTail = null;
         self->m_pNodeHead = null;
-        drk(self->m_pBlocks);
+        FreeDataChain(self->m_pBlocks);
         self->m_pBlocks = null;
     }
 
-    internal static void cji(CMFCRestoredTabInfo* self) => dpv((cd*)self);
+    internal static void Destruct(CMFCRestoredTabInfo* self) => Destruct((CString*)self);
 
-    internal static __POSITION* cjl(ot* self)
+    internal static __POSITION* GetHeadPosition(CDWordList* self)
     {
         __POSITION* position;
         position = (__POSITION*)self->m_pNodeHead;
@@ -751,10 +751,10 @@ internal unsafe partial class Module1
     /// node. The position becomes null after the last node. The position passed in must not be
     /// null.
     /// </summary>
-    internal static uint* cjm(ot* self, __POSITION** rPosition)
+    internal static uint* GetNext(CDWordList* self, __POSITION** rPosition)
     {
-        ot.CNode* pOldNode;
-        pOldNode = (ot.CNode*)*rPosition;
+        CDWordList.CNode* pOldNode;
+        pOldNode = (CDWordList.CNode*)*rPosition;
         *rPosition = (__POSITION*)pOldNode->pNext;
         uint* result;
         result = &pOldNode->data;
@@ -766,7 +766,7 @@ internal unsafe partial class Module1
     /// second reads. Elements move in passes of at most 536870911, so each pass is at most
     /// 536870911 * 4 = 2147483644 bytes and the byte count never wraps a uint.
     /// </summary>
-    internal static void cjn(CArchive* ar, uint* pElements, int nCount)
+    internal static void SerializeElements(CArchive* ar, uint* pElements, int nCount)
     {
         // Null elements are accepted only with a count of zero. Both loops then do nothing.
         if ((nCount != 0) && (pElements == null)) AfxThrowInvalidArgException();
@@ -777,7 +777,7 @@ internal unsafe partial class Module1
             while (remaining > 0u)
             {
                 uint chunk = (remaining < 536870911u) ? remaining : 536870911u;
-                drg(ar, current, chunk * 4u);
+                Write(ar, current, chunk * 4u);
                 remaining -= chunk;
                 current += chunk;
             }
@@ -790,7 +790,7 @@ internal unsafe partial class Module1
             {
                 uint nMaxUnitsPerPass = (remaining < 536870911u) ? remaining : 536870911u;
                 uint byteCount = nMaxUnitsPerPass * 4u;
-                uint bytesRead = drf(ar, current, byteCount);
+                uint bytesRead = Read(ar, current, byteCount);
                 // A short read means the archive ran out before nCount elements arrived. It throws
                 // instead of leaving the tail of pElements unfilled.
                 if (bytesRead != byteCount)
@@ -801,17 +801,17 @@ internal unsafe partial class Module1
         }
     }
 
-    internal static UPLOAD_THREAD_PARAM* cjq(UPLOAD_THREAD_PARAM* self)
+    internal static UPLOAD_THREAD_PARAM* Construct(UPLOAD_THREAD_PARAM* self)
     {
-        dpq(&self->thisFTPparams.errorMsg);
+        Construct(&self->thisFTPparams.errorMsg);
         return self;
     }
 
-    internal static void cjr(UPLOAD_THREAD_PARAM* self) => dpv(&self->thisFTPparams.errorMsg);
+    internal static void Destruct(UPLOAD_THREAD_PARAM* self) => Destruct(&self->thisFTPparams.errorMsg);
 
-    internal static void cjz(CUploadDialogsekvens* self, int step, int steps_in_this_job, int job_length) => FM_sett_forlopp((uint)step);
+    internal static void SetProgress(CUploadDialogsekvens* self, int step, int steps_in_this_job, int job_length) => FM_sett_forlopp((uint)step);
 
-    internal static bool cka(CUploadDialogsekvens* self)
+    internal static bool IsCancelPressed(CUploadDialogsekvens* self)
     {
         bool pressed;
         bool result;
@@ -824,11 +824,11 @@ internal unsafe partial class Module1
         return result;
     }
 
-    internal static void ckb(CUploadDialogsekvens* self, cd* activity)
+    internal static void SetActivity(CUploadDialogsekvens* self, CString* activity)
     {
         // The text is stored first, and the stored copy is then shown as message 1.
-        dqp(&self->meddelande, activity);
-        FM_modifiera_meddelande(1u, dqn((dq*)&self->meddelande));
+        Assign(&self->meddelande, activity);
+        FM_modifiera_meddelande(1u, GetString((CSimpleString*)&self->meddelande));
     }
 
     /// <summary>
@@ -871,20 +871,20 @@ internal unsafe partial class Module1
         return m_pCurrentWinApp;
     }
 
-    internal static IAtlStringMgr* ckf()
+    internal static IAtlStringMgr* GetDefaultManager()
     {
         IAtlStringMgr* result;
         result = AfxGetStringManager();
         return result;
     }
 
-    internal static void ckh(CImportResultat* self, cd* text) => dqp(&self->m_meddelande, text);
+    internal static void SetMeddelande(CImportResultat* self, CString* text) => Assign(&self->m_meddelande, text);
 
     /// <summary>
     /// The progress bar is updated only when the value changes, so repeated reports of the same
     /// step make no call.
     /// </summary>
-    internal static void ckj(CDraravoImportfel* self, int progress)
+    internal static void SetProgress(CDraravoImportfel* self, int progress)
     {
         if (self->forloppsind != progress)
         {
@@ -893,7 +893,7 @@ internal unsafe partial class Module1
         }
     }
 
-    internal static void ckk(CDraravoImportfel* self, bool full)
+    internal static void Finish(CDraravoImportfel* self, bool full)
     {
         // A full run forces the bar to 100 before the message is cleared.
         if (full)
@@ -901,15 +901,15 @@ internal unsafe partial class Module1
         FM_sleck_meddelande();
     }
 
-    internal static IMPPAR* ckn(IMPPAR* self)
+    internal static IMPPAR* Construct(IMPPAR* self)
     {
-        dpq(&self->ArkivSokvag);
+        Construct(&self->ArkivSokvag);
         return self;
     }
 
-    internal static void cko(IMPPAR* self) => dpv(&self->ArkivSokvag);
+    internal static void Destruct(IMPPAR* self) => Destruct(&self->ArkivSokvag);
 
-    internal static void ckq(CDraravoImportfel* self) => ckv(&self->cImportResultat);
+    internal static void Destruct(CDraravoImportfel* self) => Destruct(&self->cImportResultat);
 
     internal static void AfxSetResourceHandle(HINSTANCE__* hInstResource)
     {
@@ -937,7 +937,7 @@ internal unsafe partial class Module1
         return length;
     }
 
-    internal static void ckw(CImportResultat* self, CDataExchange* pDX)
+    internal static void DoDataExchange(CImportResultat* self, CDataExchange* pDX)
     {
         DDX_Control(pDX, 1007, (CWnd*)&self->m_Kommenteringslista);
         DDX_Control(pDX, 1, (CWnd*)&self->m_Uppratta);
@@ -945,39 +945,39 @@ internal unsafe partial class Module1
         DDX_Control(pDX, 65535, (CWnd*)&self->m_Label);
     }
 
-    internal static AFX_MSGMAP* ckx(CImportResultat* self)
+    internal static AFX_MSGMAP* GetMessageMap(CImportResultat* self)
     {
         AFX_MSGMAP* result;
-        result = cky();
+        result = GetThisMessageMap();
         return result;
     }
 
-    internal static int ckz(CImportResultat* self)
+    internal static int OnInitDialog(CImportResultat* self)
     {
-        // The control rectangles are captured once here, before the message text and the clb and
-        // clc steps run.
-        dpt((CDialog*)self);
+        // The control rectangles are captured once here, before the message text and the AddListColumn and
+        // AddInitialComment steps run.
+        OnInitDialog((CDialog*)self);
         self->m_nIntialIconIndex = 0;
         GetClientRect(self->m_hWnd, &self->m_rectClient);
         GetWindowRect(self->m_hWnd, &self->m_rectCurrent);
         GetWindowRect(self->m_Kommenteringslista.m_hWnd, &self->m_rectList);
         GetWindowRect(self->m_Uppratta.m_hWnd, &self->m_rectExportPath);
         GetWindowRect(self->m_MappenTyp.m_hWnd, &self->m_rectMapType);
-        dsn((CWnd*)self, &self->m_rectList);
-        dsn((CWnd*)self, &self->m_rectExportPath);
-        dsn((CWnd*)self, &self->m_rectMapType);
-        dsm((CWnd*)self, dqn((dq*)&self->m_meddelande));
-        clb(self);
-        clc(self);
+        ScreenToClient((CWnd*)self, &self->m_rectList);
+        ScreenToClient((CWnd*)self, &self->m_rectExportPath);
+        ScreenToClient((CWnd*)self, &self->m_rectMapType);
+        SetWindowText((CWnd*)self, GetString((CSimpleString*)&self->m_meddelande));
+        AddListColumn(self);
+        AddInitialComment(self);
         CWnd* checkBox;
-        // Control 1011 is passed to dsk with 0 only when m_Konfidentiell is false. If the control
+        // Control 1011 is passed to EnableWindow with 0 only when m_Konfidentiell is false. If the control
         // is missing, this step is skipped.
         if (!self->m_Konfidentiell)
         {
-            checkBox = dsl((CWnd*)self, 1011);
+            checkBox = GetDlgItem((CWnd*)self, 1011);
             if (checkBox != null)
             {
-                dsk(checkBox, 0);
+                EnableWindow(checkBox, 0);
             }
         }
         int result;
@@ -985,17 +985,17 @@ internal unsafe partial class Module1
         return result;
     }
 
-    internal static void cla(CImportResultat* self, uint nType, int cx, int cy)
+    internal static void OnSize(CImportResultat* self, uint nType, int cx, int cy)
     {
-        dsj((CWnd*)self);
+        Default((CWnd*)self);
     }
 
-    internal static void cle(CImportResultat* self, int nItem, sbyte* lpszItem, int nImage)
+    internal static void InsertItem(CImportResultat* self, int nItem, sbyte* lpszItem, int nImage)
     {
-        clx(&self->m_Kommenteringslista, 3u, nItem, lpszItem, 0u, 0u, nImage, 0);
+        InsertItem(&self->m_Kommenteringslista, 3u, nItem, lpszItem, 0u, 0u, nImage, 0);
     }
 
-    internal static int clh(zs* self)
+    internal static int IsEmpty(CStringList* self)
     {
         int isEmpty;
         int result;
@@ -1007,7 +1007,7 @@ internal unsafe partial class Module1
         return result;
     }
 
-    internal static void clo(aad* self, CArchive* ar)
+    internal static void Serialize(CDWordArray* self, CArchive* ar)
     {
         bool isStoring;
         if ((ar->m_nMode & 1) == 0)
@@ -1018,25 +1018,25 @@ internal unsafe partial class Module1
         {
             // Storing writes the element count first, so loading can size the array before the
             // data arrives.
-            dri(ar, (uint)self->m_nSize);
+            WriteCount(ar, (uint)self->m_nSize);
         }
         else
         {
-            // Loading resizes the array to the stored count before cjn reads into m_pData.
+            // Loading resizes the array to the stored count before SerializeElements reads into m_pData.
             // Swapping these steps would read into the old buffer with the old size.
-            uint count = drh(ar);
-            clu(self, (int)count, -1);
+            uint count = ReadCount(ar);
+            SetSize(self, (int)count, -1);
         }
-        cjn(ar, self->m_pData, self->m_nSize);
+        SerializeElements(ar, self->m_pData, self->m_nSize);
     }
 
     /// <summary>
     /// Bit 0 of flags also releases self's memory. In that case the returned pointer refers to
     /// freed memory and must not be dereferenced.
     /// </summary>
-    internal static void* clr(cd* self, uint flags)
+    internal static void* DeletingDestruct(CString* self, uint flags)
     {
-        dpv(self);
+        Destruct(self);
         if ((flags & 1u) != 0u)
             delete(self, 4u);
         void* result;
@@ -1048,17 +1048,17 @@ internal unsafe partial class Module1
     /// Each element's data is destroyed before the blocks are released. Once the blocks are gone,
     /// the nodes can no longer be reached.
     /// </summary>
-    internal static void cls(zs* self)
+    internal static void RemoveAll(CStringList* self)
     {
-        for (zs.CNode* node = self->m_pNodeHead; node != null; node = node->pNext)
+        for (CStringList.CNode* node = self->m_pNodeHead; node != null; node = node->pNext)
         {
-            dpv(&node->data);
+            Destruct(&node->data);
         }
         self->m_nCount = 0;
         self->m_pNodeFree = null;
         self->m_pNodeTail = null;
         self->m_pNodeHead = null;
-        drk(self->m_pBlocks);
+        FreeDataChain(self->m_pBlocks);
         self->m_pBlocks = null;
     }
 
@@ -1066,13 +1066,13 @@ internal unsafe partial class Module1
     /// The node goes back onto the free list for reuse. When the last element is removed, the whole
     /// list is reset and its blocks are released.
     /// </summary>
-    internal static void clt(zs* self, zs.CNode* node)
+    internal static void FreeNode(CStringList* self, CStringList.CNode* node)
     {
-        dpv(&node->data);
+        Destruct(&node->data);
         node->pNext = self->m_pNodeFree;
         self->m_pNodeFree = node;
         self->m_nCount = self->m_nCount - 1;
         if (self->m_nCount == 0)
-            cls(self);
+            RemoveAll(self);
     }
 }

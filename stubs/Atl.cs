@@ -76,28 +76,28 @@ internal static unsafe partial class Module1
     /// <summary>
     /// Initializes the critical section. A failure is returned as the HRESULT of the last error.
     /// </summary>
-    internal static int bzs(CRITICAL_SECTION* section)
+    internal static int Init(CRITICAL_SECTION* section)
     {
-        if (drb(section, 0u, 0u) != 0) return 0;
+        if (InitializeCriticalSectionEx(section, 0u, 0u) != 0) return 0;
         var error = GetLastError();
         return (int)error <= 0 ? (int)error : (int)error & 0xFFFF | unchecked((int)0x80070000);
     }
 
-    internal static IAtlStringMgr* ccz()
+    internal static IAtlStringMgr* GetInstance()
     {
         if (atlStringMgr == null) atlStringMgr = (CAtlStringMgr*)NativeMemory.AllocZeroed((nuint)sizeof(CAtlStringMgr));
         return (IAtlStringMgr*)atlStringMgr;
     }
 
-    internal static CImage.CInitGDIPlus* cdx()
+    internal static CImage.CInitGDIPlus* GetInitGDIPlusInstance()
     {
-        if (initGDIPlus == null) initGDIPlus = ced((CImage.CInitGDIPlus*)NativeMemory.AllocZeroed((nuint)sizeof(CImage.CInitGDIPlus)));
+        if (initGDIPlus == null) initGDIPlus = Construct((CImage.CInitGDIPlus*)NativeMemory.AllocZeroed((nuint)sizeof(CImage.CInitGDIPlus)));
         return initGDIPlus;
     }
 
-    internal static CImage.CDCCache* cdy()
+    internal static CImage.CDCCache* GetCDCCacheInstance()
     {
-        if (dcCache == null) dcCache = ceg((CImage.CDCCache*)NativeMemory.AllocZeroed((nuint)sizeof(CImage.CDCCache)));
+        if (dcCache == null) dcCache = Construct((CImage.CDCCache*)NativeMemory.AllocZeroed((nuint)sizeof(CImage.CDCCache)));
         return dcCache;
     }
 }

@@ -6,14 +6,14 @@ using System.Runtime.InteropServices;
 using ATL;
 
 /// <summary>
-/// CSimpleStringT: the text in native memory; null stands for "".
+/// The text in native memory; null stands for "".
 /// </summary>
-internal unsafe struct dq { internal sbyte* m_pszData; }
+internal unsafe struct CSimpleString { internal sbyte* m_pszData; }
 
 /// <summary>
-/// CString, laid out as dq.
+/// Laid out as CSimpleString.
 /// </summary>
-internal unsafe struct cd { internal sbyte* m_pszData; }
+internal unsafe struct CString { internal sbyte* m_pszData; }
 
 /// <summary>
 /// A block of list nodes; the nodes start 8 bytes in.
@@ -22,7 +22,7 @@ internal unsafe struct CPlex { internal CPlex* pNext; }
 
 internal struct __POSITION { }
 
-internal unsafe struct ot
+internal unsafe struct CDWordList
 {
     internal struct CNode
     {
@@ -37,13 +37,13 @@ internal unsafe struct ot
     internal CPlex* m_pBlocks;
 }
 
-internal unsafe struct zs
+internal unsafe struct CStringList
 {
     internal struct CNode
     {
         internal CNode* pNext;
         internal CNode* pPrev;
-        internal cd data;
+        internal CString data;
     }
 
     internal CNode* m_pNodeHead, m_pNodeTail;
@@ -52,14 +52,14 @@ internal unsafe struct zs
     internal CPlex* m_pBlocks;
 }
 
-internal unsafe struct lc
+internal unsafe struct CWordArray
 {
     internal ushort* m_pData;
     internal int m_nSize;
     internal int m_nMaxSize;
 }
 
-internal unsafe struct aad
+internal unsafe struct CDWordArray
 {
     internal uint* m_pData;
     internal int m_nSize;
@@ -89,7 +89,7 @@ internal unsafe struct AFX_MODULE_STATE
     internal HINSTANCE__* m_hCurrentResourceHandle;
 }
 
-internal struct CMFCRestoredTabInfo { internal cd m_strText; }
+internal struct CMFCRestoredTabInfo { internal CString m_strText; }
 
 internal static unsafe partial class Module1
 {
@@ -97,15 +97,15 @@ internal static unsafe partial class Module1
     static AFX_MODULE_STATE* moduleState;
     static IAtlStringMgr* mfcStringMgr;
 
-    internal static void dpq(cd* self) => self->m_pszData = null;
+    internal static void Construct(CString* self) => self->m_pszData = null;
 
-    internal static void dpv(cd* self)
+    internal static void Destruct(CString* self)
     {
         NativeMemory.Free(self->m_pszData);
         self->m_pszData = null;
     }
 
-    internal static void dqp(cd* self, cd* source)
+    internal static void Assign(CString* self, CString* source)
     {
         sbyte* copy = null;
         if (source->m_pszData != null)
@@ -119,9 +119,9 @@ internal static unsafe partial class Module1
         self->m_pszData = copy;
     }
 
-    internal static sbyte* dqn(dq* self) => self->m_pszData != null ? self->m_pszData : emptyString;
+    internal static sbyte* GetString(CSimpleString* self) => self->m_pszData != null ? self->m_pszData : emptyString;
 
-    internal static void drk(CPlex* self)
+    internal static void FreeDataChain(CPlex* self)
     {
         while (self != null)
         {
@@ -132,16 +132,16 @@ internal static unsafe partial class Module1
     }
 
     /// <summary>
-    /// AddTail. An empty free list is refilled from a new block of ten nodes.
+    /// An empty free list is refilled from a new block of ten nodes.
     /// </summary>
-    internal static __POSITION* cje(ot* self, uint* newElement)
+    internal static __POSITION* AddTail(CDWordList* self, uint* newElement)
     {
         if (self->m_pNodeFree == null)
         {
-            var block = (CPlex*)NativeMemory.AllocZeroed((nuint)(sizeof(CPlex) + 10 * sizeof(ot.CNode)));
+            var block = (CPlex*)NativeMemory.AllocZeroed((nuint)(sizeof(CPlex) + 10 * sizeof(CDWordList.CNode)));
             block->pNext = self->m_pBlocks;
             self->m_pBlocks = block;
-            var nodes = (ot.CNode*)cdm(block);
+            var nodes = (CDWordList.CNode*)Data(block);
             for (var i = 9; i >= 0; --i)
             {
                 nodes[i].pNext = self->m_pNodeFree;
@@ -160,9 +160,9 @@ internal static unsafe partial class Module1
     }
 
     /// <summary>
-    /// SetSize: the elements kept stay, new ones are zero.
+    /// The elements kept stay, new ones are zero.
     /// </summary>
-    internal static void clu(aad* self, int nNewSize, int nGrowBy)
+    internal static void SetSize(CDWordArray* self, int nNewSize, int nGrowBy)
     {
         if (nNewSize > self->m_nMaxSize)
         {
@@ -176,7 +176,7 @@ internal static unsafe partial class Module1
     /// <summary>
     /// Writes nMax bytes. Writing past the end of the buffer throws.
     /// </summary>
-    internal static void drg(CArchive* ar, void* lpBuf, uint nMax)
+    internal static void Write(CArchive* ar, void* lpBuf, uint nMax)
     {
         if (nMax > ar->m_lpBufMax - ar->m_lpBufCur) AfxThrowArchiveException(3, null);
         Buffer.MemoryCopy(lpBuf, ar->m_lpBufCur, nMax, nMax);
@@ -186,7 +186,7 @@ internal static unsafe partial class Module1
     /// <summary>
     /// Reads up to nMax bytes and returns how many there were.
     /// </summary>
-    internal static uint drf(CArchive* ar, void* lpBuf, uint nMax)
+    internal static uint Read(CArchive* ar, void* lpBuf, uint nMax)
     {
         var count = (uint)Math.Min(nMax, ar->m_lpBufMax - ar->m_lpBufCur);
         Buffer.MemoryCopy(ar->m_lpBufCur, lpBuf, count, count);
@@ -194,12 +194,12 @@ internal static unsafe partial class Module1
         return count;
     }
 
-    internal static void dri(CArchive* ar, uint dwCount) => drg(ar, &dwCount, 4u);
+    internal static void WriteCount(CArchive* ar, uint dwCount) => Write(ar, &dwCount, 4u);
 
-    internal static uint drh(CArchive* ar)
+    internal static uint ReadCount(CArchive* ar)
     {
         uint count;
-        if (drf(ar, &count, 4u) != 4u) AfxThrowArchiveException(3, null);
+        if (Read(ar, &count, 4u) != 4u) AfxThrowArchiveException(3, null);
         return count;
     }
 

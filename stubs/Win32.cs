@@ -37,7 +37,7 @@ internal static unsafe partial class Module1
 {
     [ThreadStatic] static uint lastError;
 
-    internal static int drb(CRITICAL_SECTION* section, uint spinCount, uint flags)
+    internal static int InitializeCriticalSectionEx(CRITICAL_SECTION* section, uint spinCount, uint flags)
     {
         section->lockObject = GCHandle.ToIntPtr(GCHandle.Alloc(new object()));
         return 1;
@@ -102,7 +102,7 @@ internal static unsafe partial class Module1
 
     internal static void _com_issue_error(int hr) => throw new COMException(null, hr);
 
-    internal static void bzo(uint code, uint flags) => throw new ExternalException(null, unchecked((int)code));
+    internal static void _AtlRaiseException(uint code, uint flags) => throw new ExternalException(null, unchecked((int)code));
 
     internal static void free(void* memory) => NativeMemory.Free(memory);
 

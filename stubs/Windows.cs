@@ -90,9 +90,9 @@ internal static unsafe partial class Module1
     }
 
     /// <summary>
-    /// OnInitDialog: loads the controls through the dialog's DoDataExchange.
+    /// Loads the controls through the dialog's DoDataExchange.
     /// </summary>
-    internal static int dpt(CDialog* self)
+    internal static int OnInitDialog(CDialog* self)
     {
         var dx = new CDataExchange { m_pDlgWnd = (CWnd*)self, m_bSaveAndValidate = 0 };
         WindowOf(self->m_hWnd).doDataExchange((CWnd*)self, &dx);
@@ -114,10 +114,7 @@ internal static unsafe partial class Module1
 
     internal static void GetWindowRect(HWND__* hWnd, tagRECT* lpRect) => *lpRect = WindowOf(hWnd).rect;
 
-    /// <summary>
-    /// ScreenToClient.
-    /// </summary>
-    internal static void dsn(CWnd* self, tagRECT* lpRect)
+    internal static void ScreenToClient(CWnd* self, tagRECT* lpRect)
     {
         var rect = WindowOf(self->m_hWnd).rect;
         lpRect->left -= rect.left;
@@ -126,34 +123,28 @@ internal static unsafe partial class Module1
         lpRect->bottom -= rect.top;
     }
 
-    /// <summary>
-    /// SetWindowText.
-    /// </summary>
-    internal static void dsm(CWnd* self, sbyte* lpszString) => WindowOf(self->m_hWnd).text = new string(lpszString);
+    internal static void SetWindowText(CWnd* self, sbyte* lpszString) => WindowOf(self->m_hWnd).text = new string(lpszString);
 
     /// <summary>
-    /// GetDlgItem: the CWnd bound to the child, or null if there is no such child.
+    /// The CWnd bound to the child, or null if there is no such child.
     /// </summary>
-    internal static CWnd* dsl(CWnd* self, int nID)
+    internal static CWnd* GetDlgItem(CWnd* self, int nID)
     {
         var child = ChildOf(self->m_hWnd, nID);
         return child == null ? null : child.wnd;
     }
 
-    /// <summary>
-    /// EnableWindow.
-    /// </summary>
-    internal static void dsk(CWnd* self, int bEnable) => WindowOf(self->m_hWnd).enabled = bEnable != 0;
+    internal static void EnableWindow(CWnd* self, int bEnable) => WindowOf(self->m_hWnd).enabled = bEnable != 0;
 
     /// <summary>
-    /// Default: the window manager has nothing to do for the message.
+    /// The window manager has nothing to do for the message.
     /// </summary>
-    internal static void dsj(CWnd* self) { }
+    internal static void Default(CWnd* self) { }
 
     /// <summary>
-    /// InsertItem: inserts at nItem, or at the end when nItem is past it, and returns the index.
+    /// Inserts at nItem, or at the end when nItem is past it, and returns the index.
     /// </summary>
-    internal static int clx(CListCtrl* self, uint nMask, int nItem, sbyte* lpszItem, uint nState, uint nStateMask, int nImage, nint lParam)
+    internal static int InsertItem(CListCtrl* self, uint nMask, int nItem, sbyte* lpszItem, uint nState, uint nStateMask, int nImage, nint lParam)
     {
         var items = WindowOf(self->m_hWnd).items;
         var index = System.Math.Min(nItem, items.Count);

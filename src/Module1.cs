@@ -30,8 +30,7 @@ internal unsafe partial class Module1
     /// </summary>
     internal static HKEY__* Detach(CRegKey* self)
     {
-        HKEY__* hKey;
-        hKey = self->m_hKey;
+        var hKey = self->m_hKey;
         self->m_hKey = null;
         self->m_samWOW64 = 0;
         self->m_pTM = null;
@@ -83,7 +82,7 @@ internal unsafe partial class Module1
         return self;
     }
 
-    internal static void* cdj(ATL.ATLImplementationDetails.CAtlStringMgrStaticInitializer* self) => (void*)self;
+    internal static void* cdj(ATL.ATLImplementationDetails.CAtlStringMgrStaticInitializer* self) => self;
 
     internal static void cdk() => GetInstance();
 
@@ -134,17 +133,9 @@ internal unsafe partial class Module1
     /// </summary>
     internal static Status SetStatus(GraphicsPath* self, Status status)
     {
-        Status result;
         if (status != Status.Ok)
-        {
             self->lastResult = status;
-            result = status;
-        }
-        else
-        {
-            result = status;
-        }
-        return result;
+        return status;
     }
 
     internal static ATL.ATLImplementationDetails.CImageStaticInitializer* Construct(ATL.ATLImplementationDetails.CImageStaticInitializer* self)
@@ -222,8 +213,7 @@ internal unsafe partial class Module1
         VariantInit((tagVARIANT*)self);
         var hr = VariantCopy((tagVARIANT*)self, (tagVARIANT*)varSrc);
         if (hr < 0) _com_issue_error(hr);
-        _variant_t* result = self;
-        return result;
+        return self;
     }
 
     internal static void Destruct(std.exception_ptr* self)
@@ -252,25 +242,19 @@ internal unsafe partial class Module1
     internal static std._Iterator_base12* Assign(std._Iterator_base12* self, std._Iterator_base12* _Right)
     {
         self->_Myproxy = _Right->_Myproxy;
-        std._Iterator_base12* result;
-        result = self;
-        return result;
+        return self;
     }
 
     internal static std.jv* Assign(std.jv* self, std.jv* other) => self;
 
     internal static IBlockLogger* Assign(IBlockLogger* self, IBlockLogger* other)
     {
-        IBlockLogger* result;
-        result = self;
-        return result;
+        return self;
     }
 
     internal static IBlockLogger* dzo(IBlockLogger* self, IBlockLogger* other)
     {
-        IBlockLogger* result;
-        result = self;
-        return result;
+        return self;
     }
 
     internal static void cfk(CTabellRutiner* self, ushort index) { }
@@ -557,9 +541,7 @@ internal unsafe partial class Module1
     internal static ushort* ElementAt(CWordArray* self, int nIndex)
     {
         if ((nIndex < 0) || (nIndex >= self->m_nSize)) _AtlRaiseException(0xC000008Cu, 1u);
-        ushort* result;
-        result = (ushort*)((byte*)self->m_pData + (2 * nIndex));
-        return result;
+        return self->m_pData + nIndex;
     }
 
     /// <summary>
@@ -579,9 +561,7 @@ internal unsafe partial class Module1
 
     internal static int GetSize(CWordArray* self)
     {
-        int size;
-        size = self->m_nSize;
-        return size;
+        return self->m_nSize;
     }
 
     internal static CWordArray* Construct(CWordArray* self)
@@ -741,9 +721,7 @@ internal unsafe partial class Module1
 
     internal static __POSITION* GetHeadPosition(CDWordList* self)
     {
-        __POSITION* position;
-        position = (__POSITION*)self->m_pNodeHead;
-        return position;
+        return (__POSITION*)self->m_pNodeHead;
     }
 
     /// <summary>
@@ -753,12 +731,9 @@ internal unsafe partial class Module1
     /// </summary>
     internal static uint* GetNext(CDWordList* self, __POSITION** rPosition)
     {
-        CDWordList.CNode* pOldNode;
-        pOldNode = (CDWordList.CNode*)*rPosition;
+        var pOldNode = (CDWordList.CNode*)*rPosition;
         *rPosition = (__POSITION*)pOldNode->pNext;
-        uint* result;
-        result = &pOldNode->data;
-        return result;
+        return &pOldNode->data;
     }
 
     /// <summary>
@@ -813,15 +788,8 @@ internal unsafe partial class Module1
 
     internal static bool IsCancelPressed(CUploadDialogsekvens* self)
     {
-        bool pressed;
-        bool result;
         // Any return value other than exactly 1 counts as not pressed.
-        if (FM_knapp_tryckt() == 1u)
-            pressed = true;
-        else
-            pressed = false;
-        result = pressed;
-        return result;
+        return FM_knapp_tryckt() == 1u;
     }
 
     internal static void SetActivity(CUploadDialogsekvens* self, CString* activity)
@@ -836,14 +804,12 @@ internal unsafe partial class Module1
     /// </summary>
     internal static short ckd(SYSTEMDATA* self)
     {
-        short result;
         short year;
         if ((self->ProgVersion == 2) || (self->ProgVersion == 3))
             year = (short)self->YearChar;
         else
             year = (short)self->LastYear;
-        result = year;
-        return result;
+        return year;
     }
 
     /// <summary>
@@ -852,7 +818,6 @@ internal unsafe partial class Module1
     /// </summary>
     internal static short cke(SYSTEMDATA* self)
     {
-        short result;
         short year;
         if ((self->ProgVersion == 2) || (self->ProgVersion == 3))
             year = (short)self->LastYear;
@@ -860,22 +825,17 @@ internal unsafe partial class Module1
             year = (short)DA_nesta_period((ushort)self->PeriodChar);
         else
             year = 0;
-        result = year;
-        return result;
+        return year;
     }
 
     internal static CWinApp* AfxGetApp()
     {
-        CWinApp* m_pCurrentWinApp;
-        m_pCurrentWinApp = AfxGetModuleState()->m_pCurrentWinApp;
-        return m_pCurrentWinApp;
+        return AfxGetModuleState()->m_pCurrentWinApp;
     }
 
     internal static IAtlStringMgr* GetDefaultManager()
     {
-        IAtlStringMgr* result;
-        result = AfxGetStringManager();
-        return result;
+        return AfxGetStringManager();
     }
 
     internal static void SetMeddelande(CImportResultat* self, CString* text) => Assign(&self->m_meddelande, text);
@@ -897,7 +857,7 @@ internal unsafe partial class Module1
     {
         // A full run forces the bar to 100 before the message is cleared.
         if (full)
-            FM_sett_forlopp(0x64u);
+            FM_sett_forlopp(100u);
         FM_sleck_meddelande();
     }
 
@@ -918,23 +878,17 @@ internal unsafe partial class Module1
 
     internal static HINSTANCE__* AfxGetResourceHandle()
     {
-        HINSTANCE__* resourceHandle;
-        resourceHandle = AfxGetModuleState()->m_hCurrentResourceHandle;
-        return resourceHandle;
+        return AfxGetModuleState()->m_hCurrentResourceHandle;
     }
 
     internal static int SetCurrentDirectory(sbyte* lpPathName)
     {
-        int result;
-        result = SetCurrentDirectoryA(lpPathName);
-        return result;
+        return SetCurrentDirectoryA(lpPathName);
     }
 
     internal static uint GetCurrentDirectory(uint nBufferLength, sbyte* lpBuffer)
     {
-        uint length;
-        length = GetCurrentDirectoryA(nBufferLength, lpBuffer);
-        return length;
+        return GetCurrentDirectoryA(nBufferLength, lpBuffer);
     }
 
     internal static void DoDataExchange(CImportResultat* self, CDataExchange* pDX)
@@ -947,9 +901,7 @@ internal unsafe partial class Module1
 
     internal static AFX_MSGMAP* GetMessageMap(CImportResultat* self)
     {
-        AFX_MSGMAP* result;
-        result = GetThisMessageMap();
-        return result;
+        return GetThisMessageMap();
     }
 
     internal static int OnInitDialog(CImportResultat* self)
@@ -980,9 +932,7 @@ internal unsafe partial class Module1
                 EnableWindow(checkBox, 0);
             }
         }
-        int result;
-        result = 0;
-        return result;
+        return 0;
     }
 
     internal static void OnSize(CImportResultat* self, uint nType, int cx, int cy)
@@ -995,26 +945,11 @@ internal unsafe partial class Module1
         InsertItem(&self->m_Kommenteringslista, 3u, nItem, lpszItem, 0u, 0u, nImage, 0);
     }
 
-    internal static int IsEmpty(CStringList* self)
-    {
-        int isEmpty;
-        int result;
-        if (self->m_nCount == 0)
-            isEmpty = 1;
-        else
-            isEmpty = 0;
-        result = isEmpty;
-        return result;
-    }
+    internal static int IsEmpty(CStringList* self) => self->m_nCount == 0 ? 1 : 0;
 
     internal static void Serialize(CDWordArray* self, CArchive* ar)
     {
-        bool isStoring;
         if ((ar->m_nMode & 1) == 0)
-            isStoring = true;
-        else
-            isStoring = false;
-        if (isStoring)
         {
             // Storing writes the element count first, so loading can size the array before the
             // data arrives.
@@ -1039,9 +974,7 @@ internal unsafe partial class Module1
         Destruct(self);
         if ((flags & 1u) != 0u)
             delete(self, 4u);
-        void* result;
-        result = self;
-        return result;
+        return self;
     }
 
     /// <summary>

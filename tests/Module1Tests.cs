@@ -32,7 +32,7 @@ public unsafe class Module1Tests
 
     static CString Text(string text) => new CString { m_pszData = (sbyte*)Marshal.StringToHGlobalAnsi(text) };
 
-    static string Read(CString* text) => new string(GetString((CSimpleString*)text));
+    static string ReadText(CString* text) => new string(GetString((CSimpleString*)text));
 
     static CImportResultat* OpenImportResult(string message, bool konfidentiell)
     {
@@ -299,7 +299,7 @@ public unsafe class Module1Tests
         var activity = Text("Sending file 2 of 3");
         SetActivity(&upload, &activity);
         Assert.Equal("Sending file 2 of 3", progressLines[1]);
-        Assert.Equal("Sending file 2 of 3", Read(&upload.meddelande));
+        Assert.Equal("Sending file 2 of 3", ReadText(&upload.meddelande));
         Assert.False(IsCancelPressed(&upload));
         progressButtonPressed = true;
         Assert.True(IsCancelPressed(&upload));
